@@ -1,0 +1,7 @@
+namespace WELVAVEX.Utilities.ScanWin.WMI_Inventory
+{
+    public interface IInventory
+    {
+        int PerformInventory();
+    }
+}
