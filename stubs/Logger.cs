@@ -1,9 +1,6 @@
-// Stand-in for the maker's WELVAVEX.Common.Logger library: screen messages are raised as events,
-// file messages and statistics are handed to Serilog (Logs/AIT.log beside the program).
+// Stand-in for the maker's logger library WELVAVEX.Common.Logger: the file log goes to Serilog.
 using Serilog;
 using Serilog.Events;
-using System;
-using System.IO;
 using WELVAVEX.Common.Logger.Enums;
 
 namespace WELVAVEX.Common.Logger.Enums
@@ -34,7 +31,6 @@ namespace WELVAVEX.Common.Logger.Serilog
 {
     public class Serilogger : ILogger
     {
-        private static readonly LogEventLevel[] _levels = { LogEventLevel.Error, LogEventLevel.Warning, LogEventLevel.Information, LogEventLevel.Debug };
         private readonly global::Serilog.ILogger _file = new LoggerConfiguration().MinimumLevel.Debug()
             .WriteTo.File(Path.Combine(AppContext.BaseDirectory, "Logs", "AIT.log")).CreateLogger();
 
@@ -47,7 +43,7 @@ namespace WELVAVEX.Common.Logger.Serilog
             if (logTo != LogTo.File)
                 ScreenMessages?.Invoke(this, new LoggerEventArgs { Level = level, Time = DateTime.Now, Message = message });
             if (logTo != LogTo.Screen)
-                _file.Write(_levels[(int)level], "{Source}: {Message}", source, message);
+                _file.Write(LogEventLevel.Error - (int)level, "{Source}: {Message}", source, message);
         }
 
         public void LogStatistic(string name, string value) => _file.Information("{Name}: {Value}", name, value);

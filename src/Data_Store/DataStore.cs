@@ -1,68 +1,65 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Xml.Linq;
 using WELVAVEX.Common.Utilities.Helpers;
 using WELVAVEX.Utilities.ScanWin.Common.Model;
 
-namespace WELVAVEX.Utilities.ScanWin.Data_Store
+namespace WELVAVEX.Utilities.ScanWin.Data_Store;
+
+public interface IDataStore
 {
-    /// <summary>
-    /// Each computer is a &lt;Computer Name Source LastSeen LastScanned&gt; element with one child per
-    /// scanned item, kept in NAME.xml per computer or all in DataStore.xml.
-    /// </summary>
-    public class DataStore : IDataStore
+    string DATASTORE { get; }
+    bool ValidateDataStorePath();
+}
+
+/// <summary>
+/// A computer: &lt;Computer Name Source LastSeen LastScanned&gt;, a child per scanned item.
+/// </summary>
+public class DataStore : IDataStore
+{
+    private readonly IOptions _options = Options.Instance;
+
+    public static DataStore Instance { get; } = new DataStore();
+
+    public string DATASTORE => Path.GetFullPath(Path.Combine(AssemblyHelper.GetExecutingAssemblyPath(), _options.AppSetting_DataStorePath));
+
+    public Dictionary<string, XElement> Computers { get; } = new Dictionary<string, XElement>(StringComparer.OrdinalIgnoreCase);
+
+    public bool ValidateDataStorePath()
     {
-        private readonly IOptions _options = Options.Instance;
-
-        public static DataStore Instance { get; } = new DataStore();
-
-        public string DATASTORE => Path.GetFullPath(Path.Combine(AssemblyHelper.GetExecutingAssemblyPath(), _options.AppSetting_DataStorePath));
-
-        public Dictionary<string, XElement> Computers { get; } = new Dictionary<string, XElement>(StringComparer.OrdinalIgnoreCase);
-
-        public bool ValidateDataStorePath()
+        try
         {
-            try
-            {
-                Directory.CreateDirectory(DATASTORE);
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            Directory.CreateDirectory(DATASTORE);
+            return true;
         }
-
-        public void Load()
+        catch (Exception)
         {
-            Computers.Clear();
-            foreach (var computer in Directory.GetFiles(DATASTORE, "*.xml").SelectMany(f => XElement.Load(f).DescendantsAndSelf("Computer")))
-                Computers[(string)computer.Attribute("Name")] = computer;
+            return false;
         }
+    }
 
-        public void Save()
-        {
-            foreach (var file in Directory.GetFiles(DATASTORE, "*.xml"))
-                File.Delete(file);
-            if (_options.AppSetting_PerComputerDataStore)
-            {
-                foreach (var computer in Computers)
-                    computer.Value.Save(Path.Combine(DATASTORE, computer.Key + ".xml"));
-            }
-            else
-                new XElement("Computers", Computers.Values).Save(Path.Combine(DATASTORE, "DataStore.xml"));
-        }
+    public void Load()
+    {
+        Computers.Clear();
+        foreach (var computer in Directory.GetFiles(DATASTORE, "*.xml").SelectMany(f => XElement.Load(f).DescendantsAndSelf("Computer")))
+            Computers[(string)computer.Attribute("Name")] = computer;
+    }
 
-        /// <summary>
-        /// Adds the computer when the store lacks it, and stamps it as seen now.
-        /// </summary>
-        public void AddComputer(string name, string source)
+    public void Save()
+    {
+        foreach (var file in Directory.GetFiles(DATASTORE, "*.xml"))
+            File.Delete(file);
+        if (_options.AppSetting_PerComputerDataStore)
         {
-            if (!Computers.TryGetValue(name, out var computer))
-                Computers[name] = computer = new XElement("Computer", new XAttribute("Name", name), new XAttribute("Source", source));
-            computer.SetAttributeValue("LastSeen", DateTime.UtcNow);
+            foreach (var computer in Computers)
+                computer.Value.Save(Path.Combine(DATASTORE, computer.Key + ".xml"));
         }
+        else
+            new XElement("Computers", Computers.Values).Save(Path.Combine(DATASTORE, "DataStore.xml"));
+    }
+
+    public void AddComputer(string name, string source)
+    {
+        if (!Computers.TryGetValue(name, out var computer))
+            Computers[name] = computer = new XElement("Computer", new XAttribute("Name", name), new XAttribute("Source", source));
+        computer.SetAttributeValue("LastSeen", DateTime.UtcNow);
     }
 }

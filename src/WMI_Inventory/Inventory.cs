@@ -1,10 +1,5 @@
 using NamedPipesHelper;
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Management;
-using System.Threading.Tasks;
 using System.Xml.Linq;
 using WELVAVEX.Common.Logger;
 using WELVAVEX.Common.Logger.Enums;
@@ -12,132 +7,137 @@ using WELVAVEX.Common.Logger.Serilog;
 using WELVAVEX.Utilities.ScanWin.Common.Model;
 using WELVAVEX.Utilities.ScanWin.Data_Store;
 
-namespace WELVAVEX.Utilities.ScanWin.WMI_Inventory
+namespace WELVAVEX.Utilities.ScanWin.WMI_Inventory;
+
+public interface IInventory
 {
-    public class Inventory : IInventory
+    int PerformInventory();
+}
+
+public class Inventory : IInventory
+{
+    private const uint HKEY_LOCAL_MACHINE = 0x80000002;
+
+    private readonly ILogger _logger = Serilogger.Instance;
+    private readonly Options _options = Options.Instance;
+    private readonly DataStore _dataStore = DataStore.Instance;
+    private volatile bool _quitRequested;
+
+    public int PerformInventory()
     {
-        private const uint HKEY_LOCAL_MACHINE = 0x80000002;
-
-        private readonly ILogger _logger = Serilogger.Instance;
-        private readonly Options _options = Options.Instance;
-        private readonly DataStore _dataStore = DataStore.Instance;
-        private volatile bool _quitRequested;
-
-        public int PerformInventory()
+        var server = new NamedPipeServer("ScanWin");
+        server.QuitRequested += (sender, e) => _quitRequested = true;
+        server.Start();
+        try
         {
-            var server = new NamedPipeServer("ScanWin");
-            server.QuitRequested += (sender, e) => _quitRequested = true;
-            server.Start();
-            try
-            {
-                _dataStore.Load();
-                foreach (var name in (_options.ComputerName ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                    _dataStore.AddComputer(name, "CommandLine");
-                foreach (var name in ReadNames(_options.DeviceFile))
-                    _dataStore.AddComputer(name, "File");
+            _dataStore.Load();
+            Add((_options.ComputerName ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), "CommandLine");
+            Add(ReadNames(_options.DeviceFile), "File");
 
-                Scan();
+            Scan();
+            _dataStore.Save();
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogMessage(LogTo.Both, MessageLevel.Error, "Inventory.PerformInventory", $"Inventory failed: {ex.Message}");
+            return 1;
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
+
+    private void Add(IEnumerable<string> names, string source)
+    {
+        foreach (var name in names)
+            _dataStore.AddComputer(name, source);
+    }
+
+    private static IEnumerable<string> ReadNames(string file)
+    {
+        return file == null ? [] : File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0);
+    }
+
+    /// <summary>
+    /// Due: never scanned or not for Scan_Frequency days, or ScanAll.
+    /// </summary>
+    private void Scan()
+    {
+        var due = _dataStore.Computers.Values.Where(c => _options.ScanAll || c.Attribute("LastScanned") == null
+            || (DateTime)c.Attribute("LastScanned") < DateTime.UtcNow.AddDays(-_options.AppSetting_ScanFrequency));
+        foreach (var batch in due.Chunk(_options.AppSetting_ScanBatchSize))
+        {
+            if (_quitRequested)
+                break;
+            Parallel.ForEach(batch, new ParallelOptions { MaxDegreeOfParallelism = _options.AppSetting_MaxThreads }, computer =>
+            {
+                if (!_quitRequested)
+                    ScanComputer(computer);
+            });
+            if (_options.AppSetting_SaveAfterEachScanBatch)
                 _dataStore.Save();
-                return 0;
-            }
-            catch (Exception ex)
-            {
-                _logger.LogMessage(LogTo.Both, MessageLevel.Error, "Inventory.PerformInventory", $"Inventory failed: {ex.Message}");
-                return 1;
-            }
-            finally
-            {
-                server.Stop();
-            }
         }
+    }
 
-        private static IEnumerable<string> ReadNames(string file)
+    private void ScanComputer(XElement computer)
+    {
+        var name = (string)computer.Attribute("Name");
+        try
         {
-            return file == null ? [] : File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0);
+            var scope = new ManagementScope($@"\\{name}\root\cimv2",
+                new ConnectionOptions { Username = _options.UserName, Password = _options.Password, Timeout = TimeSpan.FromSeconds(_options.AppSetting_ScanTimeout) });
+            scope.Connect();
+
+            var items = Query(scope, "Win32_ComputerSystem").Concat(Query(scope, "Win32_OperatingSystem")).ToList();
+            if (_options.SerialNumberScan)
+                items.AddRange(Query(scope, "Win32_BIOS"));
+            if (_options.EnvironmentVariableScan)
+                items.AddRange(Query(scope, "Win32_Environment"));
+            if (_options.SoftwareLogScan)
+                items.AddRange(Query(scope, "Win32_NTLogEvent WHERE SourceName='MsiInstaller'"));
+
+            var registry = new ManagementClass(scope, new ManagementPath("StdRegProv"), null);
+            foreach (var key in _options.RegistryPackages.Concat(_options.FlexLmScan ? _options.RegistryScanPackages : []).SelectMany(p => XElement.Load(p).Elements("Key")))
+                ReadRegistryKey(registry, (string)key.Attribute("Path"), ((string)key.Attribute("Values")).Split(','), items);
+
+            foreach (var file in _options.FilePackages.SelectMany(p => XElement.Load(p).Elements("File")))
+            {
+                items.AddRange(Query(scope, $"CIM_DataFile WHERE FileName='{file.Attribute("Name").Value}' AND Extension='{file.Attribute("Extension").Value}'")
+                    .Select(found => new XElement("File", found.Attributes().Where(a => a.Name == "Name" || a.Name == "Version"
+                        || (_options.SoftwareLastUsedScan && a.Name == "LastAccessed")))));
+            }
+
+            computer.ReplaceNodes(items);
+            computer.SetAttributeValue("LastScanned", DateTime.UtcNow);
+            _logger.LogMessage(LogTo.Both, MessageLevel.Information, "Inventory.ScanComputer", $"Scanned {name}.");
         }
-
-        /// <summary>
-        /// Due: never scanned, or last scanned more than Scan_Frequency days ago; with ScanAll, all.
-        /// </summary>
-        private void Scan()
+        catch (Exception ex)
         {
-            var due = _dataStore.Computers.Values.Where(c => _options.ScanAll || c.Attribute("LastScanned") == null
-                || (DateTime)c.Attribute("LastScanned") < DateTime.UtcNow.AddDays(-_options.AppSetting_ScanFrequency));
-            foreach (var batch in due.Chunk(_options.AppSetting_ScanBatchSize))
-            {
-                if (_quitRequested)
-                    break;
-                Parallel.ForEach(batch, new ParallelOptions { MaxDegreeOfParallelism = _options.AppSetting_MaxThreads }, computer =>
-                {
-                    if (!_quitRequested)
-                        ScanComputer(computer);
-                });
-                if (_options.AppSetting_SaveAfterEachScanBatch)
-                    _dataStore.Save();
-            }
+            _logger.LogMessage(LogTo.Both, MessageLevel.Error, "Inventory.ScanComputer", $"Failed to scan {name}: {ex.Message}");
         }
+    }
 
-        private void ScanComputer(XElement computer)
+    private static IEnumerable<XElement> Query(ManagementScope scope, string classAndCondition)
+    {
+        return new ManagementObjectSearcher(scope, new ObjectQuery($"SELECT * FROM {classAndCondition}")).Get()
+            .Select(o => new XElement(classAndCondition.Split(' ')[0], o.Properties.Select(p => new XAttribute(p.Name, p.Value))));
+    }
+
+    private static void ReadRegistryKey(ManagementClass registry, string keyPath, string[] valueNames, List<XElement> items)
+    {
+        foreach (var valueName in valueNames)
         {
-            var name = (string)computer.Attribute("Name");
-            try
-            {
-                var scope = new ManagementScope($@"\\{name}\root\cimv2",
-                    new ConnectionOptions { Username = _options.UserName, Password = _options.Password, Timeout = TimeSpan.FromSeconds(_options.AppSetting_ScanTimeout) });
-                scope.Connect();
-
-                var items = Query(scope, "Win32_ComputerSystem").Concat(Query(scope, "Win32_OperatingSystem")).ToList();
-                if (_options.SerialNumberScan)
-                    items.AddRange(Query(scope, "Win32_BIOS"));
-                if (_options.EnvironmentVariableScan)
-                    items.AddRange(Query(scope, "Win32_Environment"));
-                if (_options.SoftwareLogScan)
-                    items.AddRange(Query(scope, "Win32_NTLogEvent WHERE SourceName='MsiInstaller'"));
-
-                var registry = new ManagementClass(scope, new ManagementPath("StdRegProv"), null);
-                foreach (var key in _options.RegistryPackages.Concat(_options.FlexLmScan ? _options.RegistryScanPackages : []).SelectMany(p => XElement.Load(p).Elements("Key")))
-                    ReadRegistryKey(registry, (string)key.Attribute("Path"), ((string)key.Attribute("Values")).Split(','), items);
-
-                foreach (var file in _options.FilePackages.SelectMany(p => XElement.Load(p).Elements("File")))
-                {
-                    items.AddRange(Query(scope, $"CIM_DataFile WHERE FileName='{file.Attribute("Name").Value}' AND Extension='{file.Attribute("Extension").Value}'")
-                        .Select(found => new XElement("File", found.Attributes().Where(a => a.Name == "Name" || a.Name == "Version"
-                            || (_options.SoftwareLastUsedScan && a.Name == "LastAccessed")))));
-                }
-
-                computer.ReplaceNodes(items);
-                computer.SetAttributeValue("LastScanned", DateTime.UtcNow);
-                _logger.LogMessage(LogTo.Both, MessageLevel.Information, "Inventory.ScanComputer", $"Scanned {name}.");
-            }
-            catch (Exception ex)
-            {
-                _logger.LogMessage(LogTo.Both, MessageLevel.Error, "Inventory.ScanComputer", $"Failed to scan {name}: {ex.Message}");
-            }
+            var args = new object[] { HKEY_LOCAL_MACHINE, keyPath, valueName, null };
+            if ((uint)registry.InvokeMethod("GetStringValue", args) == 0)
+                items.Add(new XElement("Registry", new XAttribute("Key", keyPath), new XAttribute("Name", valueName), new XAttribute("Value", args[3])));
         }
-
-        /// <summary>
-        /// One element per WMI instance, named by its class, with an attribute per property.
-        /// </summary>
-        private static IEnumerable<XElement> Query(ManagementScope scope, string classAndCondition)
+        var keyArgs = new object[] { HKEY_LOCAL_MACHINE, keyPath, null };
+        if ((uint)registry.InvokeMethod("EnumKey", keyArgs) == 0)
         {
-            return new ManagementObjectSearcher(scope, new ObjectQuery($"SELECT * FROM {classAndCondition}")).Get()
-                .Select(o => new XElement(classAndCondition.Split(' ')[0], o.Properties.Select(p => new XAttribute(p.Name, p.Value))));
-        }
-
-        private static void ReadRegistryKey(ManagementClass registry, string keyPath, string[] valueNames, List<XElement> items)
-        {
-            foreach (var valueName in valueNames)
-            {
-                var args = new object[] { HKEY_LOCAL_MACHINE, keyPath, valueName, null };
-                if ((uint)registry.InvokeMethod("GetStringValue", args) == 0)
-                    items.Add(new XElement("Registry", new XAttribute("Key", keyPath), new XAttribute("Name", valueName), new XAttribute("Value", args[3])));
-            }
-            var keyArgs = new object[] { HKEY_LOCAL_MACHINE, keyPath, null };
-            if ((uint)registry.InvokeMethod("EnumKey", keyArgs) == 0)
-            {
-                foreach (var subKey in (string[])keyArgs[2])
-                    ReadRegistryKey(registry, $@"{keyPath}\{subKey}", valueNames, items);
-            }
+            foreach (var subKey in (string[])keyArgs[2])
+                ReadRegistryKey(registry, $@"{keyPath}\{subKey}", valueNames, items);
         }
     }
 }

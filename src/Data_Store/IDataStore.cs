@@ -1,8 +1,0 @@
-namespace WELVAVEX.Utilities.ScanWin.Data_Store
-{
-    public interface IDataStore
-    {
-        string DATASTORE { get; }
-        bool ValidateDataStorePath();
-    }
-}

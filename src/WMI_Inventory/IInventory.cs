@@ -1,7 +1,0 @@
-namespace WELVAVEX.Utilities.ScanWin.WMI_Inventory
-{
-    public interface IInventory
-    {
-        int PerformInventory();
-    }
-}
