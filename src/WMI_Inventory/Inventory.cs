@@ -1,4 +1,5 @@
 using NamedPipesHelper;
+using System.DirectoryServices;
 using System.Management;
 using System.Xml.Linq;
 using WELVAVEX.Common.Logger;
@@ -6,6 +7,7 @@ using WELVAVEX.Common.Logger.Enums;
 using WELVAVEX.Common.Logger.Serilog;
 using WELVAVEX.Utilities.ScanWin.Common.Model;
 using WELVAVEX.Utilities.ScanWin.Data_Store;
+using WELVAVEX.Utilities.ScanWin.DeviceDiscovery;
 
 namespace WELVAVEX.Utilities.ScanWin.WMI_Inventory;
 
@@ -22,6 +24,7 @@ public class Inventory : IInventory
     private readonly Options _options = Options.Instance;
     private readonly DataStore _dataStore = DataStore.Instance;
     private volatile bool _quitRequested;
+    private HashSet<string> _exclusions;
 
     public int PerformInventory()
     {
@@ -31,10 +34,21 @@ public class Inventory : IInventory
         try
         {
             _dataStore.Load();
+            _exclusions = ReadNames(_options.ExclusionsFile).ToHashSet(StringComparer.OrdinalIgnoreCase);
             Add((_options.ComputerName ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), "CommandLine");
-            Add(ReadNames(_options.DeviceFile), "File");
+            var deviceNames = ReadNames(_options.DeviceFile);
+            Add(_options.AppSetting_PingFileDiscoveredDevices ? IPRangeDiscovery.Ping(deviceNames, _options.AppSetting_MaxThreads) : deviceNames, "File");
+            if (_options.DiscoveryIpRange != null)
+                Add(IPRangeDiscovery.Discover(_options.DiscoveryIpRange, _options.AppSetting_MaxThreads), "IPRange");
+            if (_options.AdDomain != null)
+            {
+                var oldestLogon = DateTime.UtcNow.AddDays(-_options.AppSetting_AdMaxAge).ToFileTimeUtc();
+                Add(new DirectorySearcher(new DirectoryEntry($"LDAP://{_options.AdDomain}"), "(objectCategory=computer)").FindAll()
+                    .Where(r => (long)r.Properties["lastLogonTimestamp"][0] >= oldestLogon).Select(r => (string)r.Properties["dNSHostName"][0]), "Domain");
+            }
 
-            Scan();
+            if (!_options.DiscoverOnly)
+                Scan();
             _dataStore.Save();
             return 0;
         }
@@ -51,7 +65,7 @@ public class Inventory : IInventory
 
     private void Add(IEnumerable<string> names, string source)
     {
-        foreach (var name in names)
+        foreach (var name in names.Where(n => !_exclusions.Contains(n)))
             _dataStore.AddComputer(name, source);
     }
 
@@ -61,12 +75,12 @@ public class Inventory : IInventory
     }
 
     /// <summary>
-    /// Due: never scanned or not for Scan_Frequency days, or ScanAll.
+    /// Due: not excluded; never scanned or not for Scan_Frequency days, or ScanAll.
     /// </summary>
     private void Scan()
     {
-        var due = _dataStore.Computers.Values.Where(c => _options.ScanAll || c.Attribute("LastScanned") == null
-            || (DateTime)c.Attribute("LastScanned") < DateTime.UtcNow.AddDays(-_options.AppSetting_ScanFrequency));
+        var due = _dataStore.Computers.Values.Where(c => !_exclusions.Contains((string)c.Attribute("Name")) && (_options.ScanAll
+            || c.Attribute("LastScanned") == null || (DateTime)c.Attribute("LastScanned") < DateTime.UtcNow.AddDays(-_options.AppSetting_ScanFrequency)));
         foreach (var batch in due.Chunk(_options.AppSetting_ScanBatchSize))
         {
             if (_quitRequested)

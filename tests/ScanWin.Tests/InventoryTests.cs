@@ -56,4 +56,24 @@ public class InventoryTests
         Assert.Single(Summary().Split(' '), c => c.EndsWith('+'));
         Assert.ThrowsAny<Exception>(() => new NamedPipeClient("ScanWin").RequestServerQuit());
     }
+
+    [Theory]
+    [InlineData("-ip 127.0.0.1-127.0.0.3", false, "127.0.0.1:IPRange+ 127.0.0.2:IPRange 127.0.0.3:IPRange X:CommandLine+")]
+    [InlineData("-d corp", false, "A:Domain+ X:CommandLine+")]
+    [InlineData("-f HOSTS/list", false, "127.0.0.1:File+ nohost.invalid:File X:CommandLine+")]
+    [InlineData("-f HOSTS/list", true, "127.0.0.1:File+ X:CommandLine+")]
+    [InlineData("-c A,B -ex HOSTS/exclude", false, "B:CommandLine+ X:CommandLine")]
+    [InlineData("-d corp -do", false, "A:Domain X:CommandLine")]
+    public void Discovery_AddsWhatItFinds(string args, bool ping, string expected)
+    {
+        TestHelper.WriteHosts(_hosts, "corp", "A", "B");
+        TestHelper.WriteHosts(_hosts, "lan", "127.0.0.1", "X");
+        File.SetLastWriteTimeUtc(Path.Combine(_hosts, "B.txt"), DateTime.UtcNow.AddDays(-91));
+        File.WriteAllText(Path.Combine(_hosts, "list"), "127.0.0.1\nnohost.invalid");
+        File.WriteAllText(Path.Combine(_hosts, "exclude"), "A\nX");
+        TestHelper.Run(_store, _hosts, "-c X -do");
+
+        Assert.Equal(0, TestHelper.Run(_store, _hosts, args.Replace("HOSTS", _hosts), o => o.AppSetting_PingFileDiscoveredDevices = ping));
+        Assert.Equal(expected, Summary());
+    }
 }
