@@ -39,8 +39,21 @@ public class DataStore : IDataStore
     public void Load()
     {
         Computers.Clear();
-        foreach (var computer in Directory.GetFiles(DATASTORE, "*.xml").SelectMany(f => XElement.Load(f).DescendantsAndSelf("Computer")))
-            Computers[(string)computer.Attribute("Name")] = computer;
+        Import(DATASTORE);
+    }
+
+    /// <summary>
+    /// Merges every store file under the path: a computer the store lacks is added, one it has is
+    /// replaced when the imported one was scanned later.
+    /// </summary>
+    public void Import(string path)
+    {
+        foreach (var computer in Directory.GetFiles(path, "*.xml", SearchOption.AllDirectories).SelectMany(f => XElement.Load(f).DescendantsAndSelf("Computer")))
+        {
+            var name = (string)computer.Attribute("Name");
+            if (!Computers.TryGetValue(name, out var own) || (DateTime?)computer.Attribute("LastScanned") > ((DateTime?)own.Attribute("LastScanned") ?? DateTime.MinValue))
+                Computers[name] = computer;
+        }
     }
 
     public void Save()

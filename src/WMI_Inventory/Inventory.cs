@@ -1,5 +1,6 @@
 using NamedPipesHelper;
 using System.DirectoryServices;
+using System.IO.Compression;
 using System.Management;
 using System.Xml.Linq;
 using WELVAVEX.Common.Logger;
@@ -34,6 +35,8 @@ public class Inventory : IInventory
         try
         {
             _dataStore.Load();
+            if (_options.ImportDataStoresPath != null)
+                _dataStore.Import(_options.ImportDataStoresPath);
             _exclusions = ReadNames(_options.ExclusionsFile).ToHashSet(StringComparer.OrdinalIgnoreCase);
             Add((_options.ComputerName ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), "CommandLine");
             var deviceNames = ReadNames(_options.DeviceFile);
@@ -49,7 +52,14 @@ public class Inventory : IInventory
 
             if (!_options.DiscoverOnly)
                 Scan();
+            foreach (var computer in _dataStore.Computers.Values.ToList())
+            {
+                if ((_options.Maintenance_RemoveUnscannedComputers && computer.Attribute("LastScanned") == null) || (_options.Maintenance_RemoveOldComputers != 0
+                    && (DateTime)computer.Attribute("LastSeen") < DateTime.UtcNow.AddDays(-_options.Maintenance_RemoveOldComputers)))
+                    _dataStore.Computers.Remove((string)computer.Attribute("Name"));
+            }
             _dataStore.Save();
+            Export();
             return 0;
         }
         catch (Exception ex)
@@ -67,6 +77,33 @@ public class Inventory : IInventory
     {
         foreach (var name in names.Where(n => !_exclusions.Contains(n)))
             _dataStore.AddComputer(name, source);
+    }
+
+    private void Export()
+    {
+        var computers = _dataStore.Computers.Values.Where(c => _options.AppSetting_ExportLastSeenDays == 0
+            || (DateTime)c.Attribute("LastSeen") >= DateTime.UtcNow.AddDays(-_options.AppSetting_ExportLastSeenDays)).ToList();
+        string[] computerColumns = ["Name", "Source", "LastSeen", "LastScanned"], fileColumns = ["Name", "Version", "LastAccessed"];
+        var reports = new Dictionary<string, IEnumerable<string[]>>();
+        if (_options.ExportReports)
+        {
+            reports["_Computers.csv"] = computers.Select(c => computerColumns.Select(a => (string)c.Attribute(a)).ToArray()).Prepend(computerColumns);
+            reports["_Inventory.csv"] = computers.SelectMany(c => c.Elements().SelectMany(e => e.Attributes()
+                .Select(a => new[] { (string)c.Attribute("Name"), e.Name.LocalName, a.Name.LocalName, a.Value }))).Prepend(["Computer", "Section", "Property", "Value"]);
+        }
+        if (_options.ExportCollectedFiles)
+        {
+            reports["_Files.csv"] = computers.SelectMany(c => c.Elements("File").Select(f => fileColumns.Select(a => (string)f.Attribute(a)).Prepend((string)c.Attribute("Name")).ToArray()))
+                .Prepend(["Computer", .. fileColumns]);
+        }
+
+        using var zip = _options.ZipExport && reports.Count > 0 ? new ZipArchive(File.Create(_options.BaseFileName + ".zip"), ZipArchiveMode.Create) : null;
+        foreach (var report in reports)
+        {
+            using var writer = new StreamWriter(zip?.CreateEntry(Path.GetFileName(_options.BaseFileName) + report.Key).Open() ?? File.Create(_options.BaseFileName + report.Key));
+            foreach (var row in report.Value)
+                writer.WriteLine(string.Join(",", row.Select(v => v != null && (v.Contains(',') || v.Contains('"')) ? $"\"{v.Replace("\"", "\"\"")}\"" : v)));
+        }
     }
 
     private static IEnumerable<string> ReadNames(string file)

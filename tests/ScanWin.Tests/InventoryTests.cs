@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using NamedPipesHelper;
 using WELVAVEX.Utilities.ScanWin.Common.Model;
 using WELVAVEX.Utilities.ScanWin.Data_Store;
@@ -74,6 +75,43 @@ public class InventoryTests
         TestHelper.Run(_store, _hosts, "-c X -do");
 
         Assert.Equal(0, TestHelper.Run(_store, _hosts, args.Replace("HOSTS", _hosts), o => o.AppSetting_PingFileDiscoveredDevices = ping));
+        Assert.Equal(expected, Summary());
+    }
+
+    [Theory]
+    [InlineData("-e", "report_Computers.csv report_Inventory.csv")]
+    [InlineData("-ef", "report_Files.csv")]
+    [InlineData("-e -ef -z", "report.zip")]
+    public void Export_WritesTheReports(string args, string files)
+    {
+        TestHelper.WriteHosts(_hosts, "corp", "A");
+        TestHelper.Run(_store, _hosts, "-c A,C");
+        DataStore.Instance.Computers["C"].SetAttributeValue("LastSeen", DateTime.UtcNow.AddDays(-2));
+        DataStore.Instance.Save();
+        var output = TestHelper.NewFolder();
+
+        Assert.Equal(0, TestHelper.Run(_store, _hosts, $"-o {output}/report {args}", o => o.AppSetting_ExportLastSeenDays = 1));
+        Assert.Equal(files, string.Join(" ", Directory.GetFiles(output).Select(Path.GetFileName).Order()));
+        var reports = files.EndsWith("zip") ? ZipFile.OpenRead(Path.Combine(output, files)).Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()).ToArray()
+            : files.Split(' ').Select(f => File.ReadAllText(Path.Combine(output, f))).ToArray();
+        Assert.Equal(files.EndsWith("zip") ? 3 : files.Split(' ').Length, reports.Length);
+        Assert.All(reports, text => Assert.Matches(@"^Name,Source,LastSeen,LastScanned\nA,CommandLine,[^,]+,[^,]+\n$|^Computer,Section,Property,Value\nA,Win32_ComputerSystem,"
+            + @"Domain,corp\n(.*\n)*A,Win32_Environment,Value,""a,b""\n|^Computer,Name,Version,LastAccessed\nA,C:\\acad.exe,24,2026\n$", text));
+    }
+
+    [Theory]
+    [InlineData("-i OTHER", "A:Other+ B:CommandLine+ D:Other+ U:CommandLine")]
+    [InlineData("-removeunscannedcomputers", "A:CommandLine+ B:CommandLine+")]
+    [InlineData("-i OTHER -removeoldcomputers 30", "A:Other+ B:CommandLine+ U:CommandLine")]
+    public void Store_ImportsAndRemoves(string args, string expected)
+    {
+        TestHelper.WriteHosts(_hosts, "corp", "A", "B");
+        TestHelper.Run(_store, _hosts, "-c A,B,U");
+        var other = TestHelper.NewFolder();
+        File.WriteAllText(Path.Combine(other, "DataStore.xml"), "<Computers><Computer Name='A' Source='Other' LastSeen='2999-01-01' LastScanned='2999-01-01' />"
+            + "<Computer Name='B' Source='Other' LastSeen='2999-01-01' LastScanned='2000-01-01' /><Computer Name='D' Source='Other' LastSeen='2000-01-01' LastScanned='2000-01-01' /></Computers>");
+
+        Assert.Equal(0, TestHelper.Run(_store, _hosts, "-do " + args.Replace("OTHER", other)));
         Assert.Equal(expected, Summary());
     }
 }
